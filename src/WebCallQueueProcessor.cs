@@ -30,6 +30,8 @@ public class WebCallQueueProcessor : IDisposable
     public event Action<WebCallItem, bool, string>? CallCompleted;
 
     public Dictionary<string, string> DefaultHeaders { get; set; } = new();
+    /// <summary>The host pinged to tell whether the network is back.</summary>
+    public string PingHost { get; set; } = "8.8.8.8";
 
     public WebCallQueueProcessor(string storagePath)
     {
@@ -190,7 +192,7 @@ public class WebCallQueueProcessor : IDisposable
         {
             using var ping = new System.Net.NetworkInformation.Ping();
             // Only a successful reply counts as online; any exception counts as offline.
-            var reply = await ping.SendPingAsync("8.8.8.8", 3000, new byte[32],
+            var reply = await ping.SendPingAsync(PingHost, 3000, new byte[32],
                 new System.Net.NetworkInformation.PingOptions(64, true));
             return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
         }
