@@ -172,6 +172,9 @@ namespace LiveAgent
                                         if (errorBody != null && errorBody.Contains("Guest not approved"))
                                         {
                                             OnStatusUpdate?.Invoke("[SSE] Guest not approved");
+                                            // This attempt is over: its watchdog ends rather than
+                                            // take the wait for silence.
+                                            connectionCts.Cancel();
                                             try { await Task.Delay(60000, managerToken); continue; } catch { continue; }
                                         }
                                         else if (errorBody != null && errorBody.Contains("Guest denied"))
@@ -299,6 +302,9 @@ namespace LiveAgent
                 }
             }
 
+            // A cancelled loop was stopped or replaced by Stop, Start or Dispose, which own the
+            // flag and the stopped notification from then on.
+            if (managerToken.IsCancellationRequested) return;
             _isRunning = false;
             OnCommunicationStateChanged?.Invoke(false);
             OnStatusStopped?.Invoke();

@@ -23,7 +23,7 @@ public sealed class RealtimeServer
             "--Kestrel:Certificates:Default:KeyPath", Path.Combine(certificates, "key.pem"),
             "--Sessions:1:Mode", "Open Door", "--Sessions:2:Mode", "PIN", "--Sessions:2:Secret", "2468",
             "--Sessions:3:Mode", "Password", "--Sessions:3:Secret", "s3cret", "--Sessions:4:Mode", "Access List",
-            "--Sessions:4:Guests:guest-ok", "APPROVED", "--Sessions:4:Guests:guest-no", "DENIED"];
+            "--Sessions:4:Guests:guest-no", "DENIED"];
         _ = Task.Run(() => typeof(Program).Assembly.EntryPoint!.Invoke(null, [args]));
         using var client = new HttpClient();
         for (var tries = 0; ; tries++)
@@ -45,26 +45,28 @@ public sealed class RealtimeServer
 
 public class SupabaseSSEManagerTests(RealtimeServer server) : IClassFixture<RealtimeServer>, IDisposable
 {
-    private readonly BlockingCollection<string> _events = new();
+    private BlockingCollection<string> _events = new();
     private SupabaseSSEManager? _manager;
 
+    /// <summary>A new manager whose events, and only its, are read from then on.</summary>
     private SupabaseSSEManager Manager()
     {
         _manager?.Dispose();
+        var events = _events = new BlockingCollection<string>();
         _manager = new SupabaseSSEManager(server.Url, RealtimeServer.ApiKey);
-        _manager.OnStatusUpdate += _events.Add;
-        _manager.OnDataReceived += data => _events.Add("data " + data);
-        _manager.OnConnected += () => _events.Add("connected");
-        _manager.OnStatusStopped += () => _events.Add("stopped");
-        _manager.OnCommunicationStateChanged += busy => _events.Add("busy " + busy);
+        _manager.OnStatusUpdate += events.Add;
+        _manager.OnDataReceived += data => events.Add("data " + data);
+        _manager.OnConnected += () => events.Add("connected");
+        _manager.OnStatusStopped += () => events.Add("stopped");
+        _manager.OnCommunicationStateChanged += busy => events.Add("busy " + busy);
         return _manager;
     }
 
     /// <summary>The events raised up to and with the expected one, heartbeats left out.</summary>
-    private List<string> Until(string expected)
+    private List<string> Until(string expected, int milliseconds = 10000)
     {
         var seen = new List<string>();
-        while (_events.TryTake(out var raised, 10000))
+        while (_events.TryTake(out var raised, milliseconds))
         {
             if (raised != "[SSE] Ping received (Connection stable)") seen.Add(raised);
             if (raised == expected) return seen;
@@ -87,7 +89,7 @@ public class SupabaseSSEManagerTests(RealtimeServer server) : IClassFixture<Real
     }
 
     [Fact]
-    public async Task CredentialsOfEachModeAreCheckedAndRefusalsStopTheLink()
+    public async Task CredentialsOfEachModeAreCheckedAndTheHostDecidesOnGuests()
     {
         await Manager().Start(2, 7, "PIN", "2468", "machine-1");
         Until("[SSE] Connected and listening");
@@ -102,11 +104,10 @@ public class SupabaseSSEManagerTests(RealtimeServer server) : IClassFixture<Real
 
         await Manager().Start(4, 7, "Access List", "guest-new", "machine-1");
         Until("[SSE] Guest not approved");
-        Assert.Empty(Drain(1000));
-
-        await Manager().Start(4, 7, "Access List", "guest-ok", "machine-1");
-        Until("[SSE] Realtime subscription READY");
-        Assert.Equal("1", await server.Publish("sessionID=4&guest_id=guest-ok", "{\"type\":\"status\",\"status\":\"ACCESS_REVOKED\"}"));
+        Assert.Empty(Drain(55000));
+        Assert.Equal("0", await server.Publish("sessionID=4&guest_id=guest-new", "{\"type\":\"status\",\"status\":\"APPROVED\"}"));
+        Until("[SSE] Realtime subscription READY", 20000);
+        Assert.Equal("1", await server.Publish("sessionID=4&guest_id=guest-new", "{\"type\":\"status\",\"status\":\"ACCESS_REVOKED\"}"));
         Assert.Equal(["[SSE] Access revoked by host", "Unauthorized error"], Until("Unauthorized error"));
         Assert.Empty(Drain(1500));
     }
@@ -120,7 +121,7 @@ public class SupabaseSSEManagerTests(RealtimeServer server) : IClassFixture<Real
             Until("[SSE] Reconnecting in 10 seconds").TakeLast(3));
 
         await manager.Start(1, 7, "Open Door", "", "machine-1");
-        Until("[SSE] Realtime subscription READY");
+        Assert.DoesNotContain("stopped", Until("[SSE] Realtime subscription READY"));
         await manager.Start(1, 7, "Open Door", "", "machine-1");
         Assert.Empty(Drain(1500));
         await manager.Start(1, 7, "Open Door", "", "machine-2");
@@ -128,8 +129,10 @@ public class SupabaseSSEManagerTests(RealtimeServer server) : IClassFixture<Real
 
         await manager.Stop();
         Assert.Equal(["SSE Session Stopped", "stopped"], Until("stopped").TakeLast(2));
+        Assert.Empty(Drain(1000));
     }
 
+    /// <summary>The events raised within the time, heartbeats left out.</summary>
     private List<string> Drain(int milliseconds)
     {
         var raised = new List<string>();
