@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/.."
 bash stubs/cert.sh
-dotnet build --nologo -v q -clp:ErrorsOnly LiveAgent.slnx
+dotnet build --nologo -tl:off -clp:ErrorsOnly LiveAgent.slnx
 (cd stubs/SupabaseRealtime && exec dotnet bin/Debug/net10.0/SupabaseRealtime.dll >../out/realtime.log 2>&1) &
 realtime=$!
 trap 'kill $realtime' EXIT

@@ -222,7 +222,8 @@ public class WebCallQueueProcessor : IDisposable
             _lastSendWasNetworkError = false;
             return (response.IsSuccessStatusCode, body);
         }
-        catch (TaskCanceledException)
+        // Only a cancel of the processor ends the loop; the client's own timeout is a failed call.
+        catch (TaskCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }

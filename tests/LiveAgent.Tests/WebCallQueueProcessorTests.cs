@@ -69,6 +69,20 @@ public class WebCallQueueProcessorTests : IDisposable
     }
 
     [Fact]
+    public void RetriesACallThatTimesOut()
+    {
+        using var receiver = new Receiver(_port, 200, "late", TimeSpan.FromSeconds(35));
+        using var processor = new WebCallQueueProcessor(_folder) { IsEnabled = true };
+        var completed = Collect(processor);
+        processor.Start();
+        processor.Enqueue(new WebCallItem { Url = Url, JsonBody = "{}" });
+
+        Assert.True(completed.TryTake(out var call, 40000));
+        Assert.Equal((false, 1), (call.Success, call.Item.RetryCount));
+        Assert.StartsWith("Retry 1/5 in 2000ms | ", call.Body);
+    }
+
+    [Fact]
     public void WaitsForTheNetworkWithoutSpendingARetry()
     {
         using var processor = new WebCallQueueProcessor(_folder) { IsEnabled = true, PingHost = "127.0.0.1" };
@@ -106,7 +120,7 @@ public class WebCallQueueProcessorTests : IDisposable
         private readonly HttpListener _listener = new();
         public BlockingCollection<(string Method, string Body, NameValueCollection Headers)> Requests { get; } = new();
 
-        public Receiver(int port, int status, string body)
+        public Receiver(int port, int status, string body, TimeSpan delay = default)
         {
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             _listener.Start();
@@ -118,6 +132,7 @@ public class WebCallQueueProcessorTests : IDisposable
                     try { context = await _listener.GetContextAsync(); } catch { return; }
                     using var reader = new StreamReader(context.Request.InputStream);
                     Requests.Add((context.Request.HttpMethod, await reader.ReadToEndAsync(), context.Request.Headers));
+                    await Task.Delay(delay);
                     context.Response.StatusCode = status;
                     await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body));
                     context.Response.Close();
