@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 
 namespace LiveAgent.Tests;
 
@@ -12,10 +10,7 @@ public sealed class RealtimeServer
 
     public RealtimeServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Url = $"https://127.0.0.1:{WebCallQueueProcessorTests.FreePort()}";
         var certificates = Path.GetDirectoryName(Environment.GetEnvironmentVariable("SSL_CERT_FILE"))
             ?? throw new InvalidOperationException("SSL_CERT_FILE must name stubs/out/bundle.pem (see README)");
         string[] args = ["--urls", Url, "--ApiKey", ApiKey, "--HeartbeatSeconds", "1",

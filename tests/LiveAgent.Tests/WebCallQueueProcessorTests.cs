@@ -105,7 +105,7 @@ public class WebCallQueueProcessorTests : IDisposable
         return calls;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
