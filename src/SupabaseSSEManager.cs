@@ -268,8 +268,8 @@ namespace LiveAgent
                                                 OnCommunicationStateChanged?.Invoke(true);
                                                 OnDataReceived?.Invoke(data);
                                                 // The short pause keeps the communication indicator
-                                                // visible; cancelling the manager here throws out
-                                                // past the filtered catches.
+                                                // visible; cancelling the manager here ends the
+                                                // attempt, and the indicator is reset below.
                                                 await Task.Delay(100, managerToken);
                                                 OnCommunicationStateChanged?.Invoke(false);
                                             }
@@ -287,6 +287,8 @@ namespace LiveAgent
                     {
                         OnStatusUpdate?.Invoke($"[SSE] Connection Error: {ex.Message}");
                     }
+                    // A stop or restart ends the attempt without a message.
+                    catch (OperationCanceledException) { }
 
                     OnCommunicationStateChanged?.Invoke(false);
                 }

@@ -223,8 +223,16 @@ public class WebCallQueueProcessor : IDisposable
             return (response.IsSuccessStatusCode, body);
         }
         // Only a cancel of the processor ends the loop; the client's own timeout is a failed call.
+        // The call was already taken off the disk queue, so it goes back before the loop ends.
         catch (TaskCanceledException) when (ct.IsCancellationRequested)
         {
+            var keptBytes = JsonSerializer.SerializeToUtf8Bytes(item);
+            lock (_queueLock)
+            {
+                using var session = _queue.OpenSession();
+                session.Enqueue(keptBytes);
+                session.Flush();
+            }
             throw;
         }
         catch (HttpRequestException)

@@ -124,7 +124,7 @@ public class SupabaseSSEManagerTests(RealtimeServer server) : IClassFixture<Real
 
         await manager.Stop();
         Assert.Equal(["SSE Session Stopped", "stopped"], Until("stopped").TakeLast(2));
-        Assert.Empty(Drain(1000));
+        Assert.Equal(["busy False"], Drain(1000));
     }
 
     /// <summary>The events raised within the time, heartbeats left out.</summary>

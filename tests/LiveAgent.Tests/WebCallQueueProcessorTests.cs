@@ -49,6 +49,20 @@ public class WebCallQueueProcessorTests : IDisposable
     }
 
     [Fact]
+    public void KeepsACallBeingSentOnDiskWhenDisposed()
+    {
+        using var receiver = new Receiver(_port, 200, "late", TimeSpan.FromSeconds(10));
+        using (var processor = new WebCallQueueProcessor(_folder) { IsEnabled = true })
+        {
+            processor.Start();
+            processor.Enqueue(new WebCallItem { Url = Url, JsonBody = "{}" });
+            Assert.True(receiver.Requests.TryTake(out _, 10000));
+        }
+        using var reopened = new WebCallQueueProcessor(_folder);
+        Assert.Equal(1, reopened.GetPendingCount());
+    }
+
+    [Fact]
     public void RetriesAFailingCallWithDoublingDelayThenGivesUp()
     {
         using var receiver = new Receiver(_port, 500, "broken");
