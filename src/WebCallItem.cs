@@ -1,9 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json;
-using ModernDiskQueue;
 
 namespace LiveAgent
 {
