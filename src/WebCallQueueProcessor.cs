@@ -63,8 +63,7 @@ public class WebCallQueueProcessor : IDisposable
             session.Enqueue(bytes);
             session.Flush();
         }
-        var count = GetPendingCount();
-        StatusChanged?.Invoke($"Queue: {count} pending");
+        StatusChanged?.Invoke($"Queue: {GetPendingCount()} pending");
     }
 
     public int GetPendingCount()
